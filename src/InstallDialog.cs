@@ -49,7 +49,9 @@ namespace IxlaNix
         // false — диалог закрыт (установка начата в новой папке или окно отменено)
         public static bool Run()
         {
-            string defaultDir = Path.Combine(Path.Combine(Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System)), "Games"), Program.INSTALL_NAME);
+            // Под Mono системной папки нет: тогда берётся корень папки лаунчера.
+            string sys = Environment.GetFolderPath(Environment.SpecialFolder.System);
+            string defaultDir = Path.Combine(Path.Combine(Path.GetPathRoot(sys.Length > 0 ? sys : Program.Root), "Games"), Program.INSTALL_NAME);
             Color back = Color.FromArgb(24, 16, 9), fore = Color.FromArgb(241, 230, 207), backBox = Color.FromArgb(14, 9, 5), gold = Color.FromArgb(255, 217, 138);
             using (var f = new Form())
             {

@@ -13,8 +13,6 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 
 namespace IxlaNix {
-    sealed class UpdateException : Exception { public UpdateException(string m) : base(m) { } }
-    sealed class FileBadException : Exception { public FileBadException(string m) : base(m) { } }
     class Updater {
         public Action<string, string> Status;
         public Action<double, double> Progress;      // current file 0..1, whole pass 0..1
