@@ -1,0 +1,39 @@
+using System.IO;
+using Xunit;
+
+namespace IxlaNix.Tests
+{
+    public class LanguageTests
+    {
+        [Fact]
+        public void LangApplyCopiesTheEnglishFiles()
+        {
+            using (var g = new Game())
+            {
+                g.Write("IxlaNix.ini", "lang=en\n");
+                Assert.Equal("English language files are not downloaded yet — press «Check» (F2)", g.Run("--lang-apply").Trim());
+                g.Write("element/lang/en/a.txt", "A");
+                g.Write("element/lang/en/sub/b.txt", "B");
+                Assert.Equal("Game language: English (files: 2)", g.Run("--lang-apply").Trim());
+                Assert.Equal("A", File.ReadAllText(g["element/a.txt"]));
+                Assert.Equal("B", File.ReadAllText(g["element/sub/b.txt"]));
+                Assert.Equal("Game language: English (files: 0)", g.Run("--lang-apply").Trim());
+            }
+        }
+
+        [Fact]
+        public void SwitchInTheWindowStoresTheLanguage()
+        {
+            using (var g = new Game())
+            {
+                g.Start("--scale 1 --snapshot " + g["s.png"] + " --shot-at 15000");
+                Game.Click(726, 523);
+                Assert.Contains("lang=en", File.ReadAllText(g["IxlaNix.ini"]));
+                g.WaitLog("[Launcher] English language files are not downloaded yet");
+                Game.Click(638, 523);
+                Assert.DoesNotContain("lang=", File.ReadAllText(g["IxlaNix.ini"]));
+                g.WaitLog("[Лаунчер] Язык игры: русский (файлов: 0)");
+            }
+        }
+    }
+}
