@@ -27,10 +27,10 @@ namespace IxlaNix.Tests
             using (var g = new Game())
             {
                 g.Start("--scale 1 --snapshot " + g["s.png"] + " --shot-at 15000");
-                Game.Click(726, 523);
+                Game.Click(757, 523);
                 Assert.Contains("lang=en", File.ReadAllText(g["IxlaNix.ini"]));
                 g.WaitLog("[Launcher] English language files are not downloaded yet");
-                Game.Click(638, 523);
+                Game.Click(693, 523);
                 Assert.DoesNotContain("lang=", File.ReadAllText(g["IxlaNix.ini"]));
                 g.WaitLog("[Лаунчер] Язык игры: русский (файлов: 0)");
             }

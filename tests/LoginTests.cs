@@ -42,10 +42,11 @@ namespace IxlaNix.Tests
         {
             using (var site = new Site())
             {
-                site.Write("accounts.txt", "hero right\n");
+                site.Write("accounts.txt", "hero right\nhe\"r\\o right\n");
                 string url = site.Url + "login", token;
                 Assert.Null(Auth.Login(url, "hero", "right", out token));
                 Assert.Matches("^[0-9a-f]{32}$", token);
+                Assert.Null(Auth.Login(url, "he\"r\\o", "right", out token));
                 Assert.Equal("Сервер входа не принял запрос", Auth.Login(url, "", "right", out token));
                 for (int i = 1; i < 6; i++) Assert.Equal("Неверный логин или пароль", Auth.Login(url, "hero", "wrong", out token));
                 Assert.Equal("Слишком много попыток входа — подождите минуту", Auth.Login(url, "hero", "wrong", out token));
