@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using Xunit;
 
@@ -18,6 +19,14 @@ namespace IxlaNix.Tests
                 Assert.Equal("A", File.ReadAllText(g["element/a.txt"]));
                 Assert.Equal("B", File.ReadAllText(g["element/sub/b.txt"]));
                 Assert.Equal("Game language: English (files: 0)", g.Run("--lang-apply").Trim());
+                // Same size, other content, times half a second apart: copied.
+                g.Write("element/lang/en/c.txt", "E");
+                g.Write("element/c.txt", "R");
+                var t = new DateTime(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc);
+                File.SetLastWriteTimeUtc(g["element/lang/en/c.txt"], t);
+                File.SetLastWriteTimeUtc(g["element/c.txt"], t.AddMilliseconds(500));
+                Assert.Equal("Game language: English (files: 1)", g.Run("--lang-apply").Trim());
+                Assert.Equal("E", File.ReadAllText(g["element/c.txt"]));
             }
         }
 
