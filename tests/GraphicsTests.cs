@@ -23,6 +23,7 @@ namespace IxlaNix.Tests
             using (var g = new Game())
             {
                 g.Start("--scale 1 --features --snapshot " + g["s.png"] + " --shot-at 15000");
+                g.WaitLog("Ошибка: ");
                 Game.Click(225, 523);
                 Game.Click(735, 523);
                 string ini = File.ReadAllText(g["IxlaNix.ini"]);

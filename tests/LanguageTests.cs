@@ -36,6 +36,7 @@ namespace IxlaNix.Tests
             using (var g = new Game())
             {
                 g.Start("--scale 1 --snapshot " + g["s.png"] + " --shot-at 15000");
+                g.WaitLog("Ошибка: ");
                 Game.Click(757, 523);
                 Assert.Contains("lang=en", File.ReadAllText(g["IxlaNix.ini"]));
                 g.WaitLog("[Launcher] English language files are not downloaded yet");
