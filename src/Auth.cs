@@ -51,6 +51,7 @@ namespace IxlaNix
                 HttpWebResponse http = e.Response as HttpWebResponse;
                 if (http == null) return L.T("Нет связи с сервером входа (") + e.Message + ")";
                 int code = (int)http.StatusCode;
+                http.Close();
                 if (code == 401) return L.T("Неверный логин или пароль");
                 if (code == 429) return L.T("Слишком много попыток входа — подождите минуту");
                 if (code == 400) return L.T("Сервер входа не принял запрос");

@@ -30,8 +30,10 @@ namespace IxlaNix {
 
         readonly string root = Program.Root;
         StreamWriter logw;
+        readonly object logLock = new object();
         public void Log(string s) {
-            try {
+            // Download threads log at once: one writer, one line at a time.
+            lock (logLock) try {
                 // The log is opened without append, so each run starts a fresh file. Logging
                 // failures are swallowed so they never stop an update.
                 if (logw == null) { logw = new StreamWriter(Path.Combine(root, "IxlaNix.log"), false, Encoding.UTF8); logw.AutoFlush = true; }
@@ -463,11 +465,13 @@ namespace IxlaNix {
                     }
                 } catch (UpdateException) { throw;
                 } catch (WebException wex) {
-                    var hr = wex.Response as HttpWebResponse;
-                    if (hr != null && hr.StatusCode == HttpStatusCode.NotFound) throw new FileBadException(Path.GetFileName(rel).Replace(".gz", "") + L.T(" — нет на сервере"));
-                    // Any progress resets the count to 1. Only 8 attempts in a row with no new
-                    // bytes give up.
-                    fails = progress ? 1 : fails + 1; Log("piece " + rel + " " + from + "-" + to + " (" + have + " kept): " + wex.Message);
+                    // The error answer is closed on every way out, so it frees its connection.
+                    using (var hr = wex.Response as HttpWebResponse) {
+                        if (hr != null && hr.StatusCode == HttpStatusCode.NotFound) throw new FileBadException(Path.GetFileName(rel).Replace(".gz", "") + L.T(" — нет на сервере"));
+                        // Any progress resets the count to 1. Only 8 attempts in a row with no new
+                        // bytes give up.
+                        fails = progress ? 1 : fails + 1; Log("piece " + rel + " " + from + "-" + to + " (" + have + " kept): " + wex.Message);
+                    }
                 } catch (Exception ex) { fails = progress ? 1 : fails + 1; Log("piece " + rel + " " + from + "-" + to + " (" + have + " kept): " + ex.Message); }
                 if (fails >= 8) throw new UpdateException(L.T("Не удалось скачать ") + rel + L.T(" — нет связи с сервером"));
                 // The wait is 500 << fails ms, capped at 30 s: 1 s after one failure, 2 s after
@@ -522,12 +526,13 @@ namespace IxlaNix {
                     }
                 } catch (UpdateException) { throw;
                 } catch (WebException wex) {
-                    var hr = wex.Response as HttpWebResponse;
-                    // A 416 for a resume offset is taken to mean the file is already complete.
-                    // Unpack still verifies it, and a wrong file is re-fetched by FetchFile.
-                    if (hr != null && hr.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable && have > 0) break;
-                    if (hr != null && hr.StatusCode == HttpStatusCode.NotFound) throw new FileBadException(Path.GetFileName(rel).Replace(".gz", "") + L.T(" — нет на сервере"));
-                    fails = progress ? 1 : fails + 1; Log("download " + rel + " (" + have + " bytes kept): " + wex.Message);
+                    using (var hr = wex.Response as HttpWebResponse) {
+                        // A 416 for a resume offset is taken to mean the file is already complete.
+                        // Unpack still verifies it, and a wrong file is re-fetched by FetchFile.
+                        if (hr != null && hr.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable && have > 0) break;
+                        if (hr != null && hr.StatusCode == HttpStatusCode.NotFound) throw new FileBadException(Path.GetFileName(rel).Replace(".gz", "") + L.T(" — нет на сервере"));
+                        fails = progress ? 1 : fails + 1; Log("download " + rel + " (" + have + " bytes kept): " + wex.Message);
+                    }
                 } catch (Exception ex) { fails = progress ? 1 : fails + 1; Log("download " + rel + " (" + have + " bytes kept): " + ex.Message); }
                 if (fails >= 8) throw new UpdateException(L.T("Не удалось скачать ") + rel + L.T(" — нет связи с сервером"));
                 for (int w = 0; w < Math.Min(30000, 500 << fails) && !Stopped(); w += 100) Thread.Sleep(100);
