@@ -21,7 +21,7 @@ namespace IxlaNix
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
                 req.Method = "POST";
                 req.ContentType = "application/json";
-                req.UserAgent = "IxlaNix/3.7.0";
+                req.UserAgent = "IxlaNix/" + Program.VERSION;
                 req.Timeout = 15000;
                 req.ReadWriteTimeout = 15000;
                 // Body is assembled by hand, so both fields go through Json to keep quotes and

@@ -43,7 +43,7 @@ namespace IxlaNix {
 
         WebClient Client() {
             var c = new WebClient();
-            c.Headers[HttpRequestHeader.UserAgent] = "IxlaNix/3.7.0";
+            c.Headers[HttpRequestHeader.UserAgent] = "IxlaNix/" + Program.VERSION;
             c.Headers[HttpRequestHeader.CacheControl] = "no-cache";
             c.Encoding = Encoding.UTF8;
             return c;
@@ -97,7 +97,7 @@ namespace IxlaNix {
         }
 
         public void Run() {
-            Log("IxlaNix " + "3.7.0" + " in " + root + (FullCheck ? " (full check)" : ""));
+            Log("IxlaNix " + Program.VERSION + " in " + root + (FullCheck ? " (full check)" : ""));
             Status(L.T("Соединяемся с сервером обновлений..."), "");
 
             var mbytes = Fetch("manifest.txt");
@@ -124,7 +124,7 @@ namespace IxlaNix {
             try { ParseNews(Encoding.UTF8.GetString(Fetch("news.txt"))); if (NewsLoaded != null) NewsLoaded(News); }
             catch (Exception ex) { Log("news: " + ex.Message); }
 
-            if (m.LauncherVersion != null && CompareVersions(m.LauncherVersion, "3.7.0") > 0) {
+            if (m.LauncherVersion != null && CompareVersions(m.LauncherVersion, Program.VERSION) > 0) {
                 Status(L.T("Обновляем лаунчер до версии ") + m.LauncherVersion + "...", "");
                 var exe = Application.ExecutablePath;
                 var newExe = exe + ".new";
@@ -378,7 +378,7 @@ namespace IxlaNix {
                 // The query holds the first 12 hex digits of the hash, so a changed file gets a
                 // different URL than any cached old copy.
                 var req = (HttpWebRequest)WebRequest.Create((FilesBase ?? BaseUrl) + Url(rel) + "?s=" + sha.Substring(0, 12));
-                req.UserAgent = "IxlaNix/3.7.0"; req.Timeout = 30000;
+                req.UserAgent = "IxlaNix/" + Program.VERSION; req.Timeout = 30000;
                 // A one-byte range makes the server report the full length after '/' in
                 // Content-Range, as in "bytes 0-0/12345".
                 req.AddRange(0, 0);
@@ -440,7 +440,7 @@ namespace IxlaNix {
                 bool progress = false;
                 try {
                     var req = (HttpWebRequest)WebRequest.Create((FilesBase ?? BaseUrl) + Url(rel) + "?s=" + sha.Substring(0, 12));
-                    req.UserAgent = "IxlaNix/3.7.0"; req.Timeout = 30000; req.ReadWriteTimeout = 30000;
+                    req.UserAgent = "IxlaNix/" + Program.VERSION; req.Timeout = 30000; req.ReadWriteTimeout = 30000;
                     req.AddRange(from + have, to);
                     using (var resp = (HttpWebResponse)req.GetResponse()) {
                         if (resp.StatusCode != HttpStatusCode.PartialContent) throw new IOException("no Range support");
@@ -496,7 +496,7 @@ namespace IxlaNix {
                 bool progress = false;
                 try {
                     var req = (HttpWebRequest)WebRequest.Create((FilesBase ?? BaseUrl) + Url(rel) + "?s=" + sha.Substring(0, 12));
-                    req.UserAgent = "IxlaNix/3.7.0"; req.Timeout = 30000; req.ReadWriteTimeout = 30000;
+                    req.UserAgent = "IxlaNix/" + Program.VERSION; req.Timeout = 30000; req.ReadWriteTimeout = 30000;
                     req.KeepAlive = true;
                     if (have > 0) req.AddRange(have);
                     using (var resp = (HttpWebResponse)req.GetResponse()) {
