@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading;
-using C = System.Net.NetworkInformation;
 
 namespace IxlaNix
 {
@@ -54,7 +54,7 @@ namespace IxlaNix
 
         void Loop()
         {
-            string host ;
+            string host;
             int port;
             ServerLink.Target(out host, out port);
             // 32-byte payload, the same size the ping command sends by default.
@@ -94,12 +94,12 @@ namespace IxlaNix
                 DateTime t0 = DateTime.UtcNow;
                 try
                 {
-                    using (C.Ping p = new C.Ping())
+                    using (Ping p = new Ping())
                     {
                         // TTL 128 with don't-fragment set; timeout is 2 seconds.
-                        C.PingReply r = p.Send(ip, 2000, data, new C.PingOptions(128, true));
+                        PingReply r = p.Send(ip, 2000, data, new PingOptions(128, true));
                         Sent++;
-                        if (r.Status == C.IPStatus.Success)
+                        if (r.Status == IPStatus.Success)
                         {
                             int ms = (int)r.RoundtripTime;
                             Received++;
@@ -115,8 +115,8 @@ namespace IxlaNix
                             Last = -1;
                             staleDns++;
                             Hist(-1);
-                            string why = r.Status == C.IPStatus.TimedOut ? L.T("Превышен интервал ожидания для запроса")
-                                : r.Status == C.IPStatus.DestinationHostUnreachable ? L.T("Заданный узел недоступен")
+                            string why = r.Status == IPStatus.TimedOut ? L.T("Превышен интервал ожидания для запроса")
+                                : r.Status == IPStatus.DestinationHostUnreachable ? L.T("Заданный узел недоступен")
                                 : (L.T("Ошибка передачи: ") + r.Status);
                             Emit(2, why, -1);
                         }
