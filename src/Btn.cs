@@ -1,8 +1,5 @@
 using System;
-using System.Windows.Forms;
 using System.Drawing;
-using System.Net.NetworkInformation;
-using System.Drawing.Drawing2D;
 
 namespace IxlaNix
 {

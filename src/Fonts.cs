@@ -2,14 +2,8 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Windows.Forms;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Drawing.Text;
-using System.Net.NetworkInformation;
-using System.Security.Cryptography;
-using System.Timers;
-using System.Media;
 
 namespace IxlaNix
 {
