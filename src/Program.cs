@@ -142,8 +142,8 @@ namespace IxlaNix
                     MessageBox.Show(L.T("Лаунчер уже запущен."), "Ellebex");
                     return;
                 }
-                // DPI awareness must be set before any window, including the message box above
-                // only when it returns early.
+                // DPI awareness must be set before any window; the message box above comes first
+                // only when the launcher exits right after it.
                 Dpi.Aware(); // до первого окна: иначе DPI фиксируется первым окном
                 int si = Array.IndexOf(args, "--scale");
                 float force;
